@@ -1,0 +1,29 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+/// <summary>
+/// Temporary folders and links for the tests.
+/// </summary>
+internal static class Files
+{
+    /// <summary>
+    /// The SketchUp stand-in, copied beside the tests by the build.
+    /// </summary>
+    internal static readonly string SketchUp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SketchUp.exe");
+
+    internal static string Folder(params string[] parts)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "setup-tests", Path.GetRandomFileName(), Path.Combine(parts));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    internal static void Link(string target, string link)
+    {
+        using (Process ln = Process.Start(new ProcessStartInfo("ln", "-s \"" + target + "\" \"" + link + "\"") { UseShellExecute = false }))
+        {
+            ln.WaitForExit();
+        }
+    }
+}
