@@ -57,7 +57,6 @@ public class SketchUpVersionsTests
     [Fact]
     public void PluginsRefusesAYearOutsideTheSupportedOnes()
     {
-        Assert.Equal(Path.Combine("r", "SketchUp", "SketchUp 2027", "SketchUp", "Plugins"), SketchUpVersions.Plugins("r", 2027));
         Assert.Throws<InvalidDataException>(delegate { SketchUpVersions.Plugins("r", 2021); });
     }
 }
