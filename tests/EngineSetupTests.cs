@@ -9,7 +9,7 @@ public class EngineSetupTests
 
     private static string Cached(string root)
     {
-        string engine = Path.Combine(Files.Folder(root, "test-chat-engine-cache"), "codex.exe");
+        string engine = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "test-chat-engine-cache")).FullName, "codex.exe");
         Files.Link(Files.Cli, engine);
         return engine;
     }
@@ -38,7 +38,7 @@ public class EngineSetupTests
         string engine = Cached(root);
         string broken = Path.Combine(Files.Folder(), "codex.exe");
         Files.Link("/bin/false", broken);
-        string data = Files.Folder(root, "data");
+        string data = Directory.CreateDirectory(Path.Combine(root, "data")).FullName;
         File.WriteAllText(Path.Combine(data, "codex_path.txt"), broken);
         Assert.Equal(engine, EngineSetup.Ensure(root, Payload, "python3", data, true, delegate { }));
     }

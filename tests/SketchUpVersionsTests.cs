@@ -15,7 +15,7 @@ public class SketchUpVersionsTests
     public void DetectFindsAFolderGuess()
     {
         string programFiles = Files.Folder();
-        string path = Copy(Files.Folder(programFiles, "SketchUp", "SketchUp 2024"), Files.SketchUp);
+        string path = Copy(Directory.CreateDirectory(Path.Combine(programFiles, "SketchUp", "SketchUp 2024")).FullName, Files.SketchUp);
         Assert.Equal(new Dictionary<int, string> { { 2024, path } }, SketchUpVersions.Detect(programFiles, false));
     }
 
