@@ -69,10 +69,9 @@ internal static class EngineSetup
         startInfo.WorkingDirectory = root;
         startInfo.StandardOutputEncoding = Encoding.UTF8;
         startInfo.StandardErrorEncoding = Encoding.UTF8;
-        ProcessStartInfo configured = startInfo;
         // Makes the script write UTF-8, which matches the decoding set on both redirected streams.
-        configured.EnvironmentVariables["PYTHONUTF8"] = "1";
-        using (Process process = new Process { StartInfo = configured })
+        startInfo.EnvironmentVariables["PYTHONUTF8"] = "1";
+        using (Process process = new Process { StartInfo = startInfo })
         {
             process.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e)
             {

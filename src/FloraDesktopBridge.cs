@@ -49,7 +49,6 @@ internal static class FloraDesktopBridge
         }
         // The marketplace is registered from root, and its plugin path
         // "./marketplace/plugins/<plugin>" is resolved relative to that folder.
-        string descriptor = root;
         string pluginRoot = Path.Combine(root, "marketplace", "plugins", plugin);
         if (!File.Exists(Path.Combine(pluginRoot, "plugin.json")) || !File.Exists(Path.Combine(pluginRoot, ".mcp.json")))
         {
@@ -77,7 +76,7 @@ internal static class FloraDesktopBridge
             report(88, "Adding the optional Flora desktop bridge...");
             try
             {
-                Execute(cli, "plugin marketplace add " + Quote(descriptor) + " --json", root, testing);
+                Execute(cli, "plugin marketplace add " + Quote(root) + " --json", root, testing);
                 Execute(cli, "plugin add " + Quote(plugin + "@" + marketplace) + " --json", root, testing);
                 // An exit code of 0 alone is not trusted. The listing must show this exact
                 // plugin@marketplace as both installed and enabled.
