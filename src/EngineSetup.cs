@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 internal static class EngineSetup
@@ -84,7 +86,7 @@ internal static class EngineSetup
                 try
                 {
                     JavaScriptSerializer parser = new JavaScriptSerializer();
-                    var reportData = parser.Deserialize<System.Collections.Generic.Dictionary<string, object>>(e.Data);
+                    var reportData = parser.Deserialize<Dictionary<string, object>>(e.Data);
                     if (reportData.ContainsKey("message"))
                     {
                         report(38, Convert.ToString(reportData["message"]));
@@ -98,7 +100,7 @@ internal static class EngineSetup
             process.BeginOutputReadLine();
             // Standard error is drained at the same time as output, so a full pipe cannot block
             // the child before it exits.
-            System.Threading.Tasks.Task<string> errorTask = process.StandardError.ReadToEndAsync();
+            Task<string> errorTask = process.StandardError.ReadToEndAsync();
             // The timeout is 900000 ms, which is 15 minutes.
             if (!process.WaitForExit(900000))
             {
@@ -115,7 +117,7 @@ internal static class EngineSetup
             }
         }
         JavaScriptSerializer serializer = new JavaScriptSerializer();
-        var selection = serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(result));
+        var selection = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(result));
         string codex = Convert.ToString(selection["path"]);
         // The selected path must exist and must be named codex.exe before it is stored.
         if (!File.Exists(codex) || !Path.GetFileName(codex).Equals("codex.exe", StringComparison.OrdinalIgnoreCase))

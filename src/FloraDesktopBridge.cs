@@ -1,7 +1,11 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -16,18 +20,18 @@ internal static class FloraDesktopBridge
         using (Form form = new Form())
         {
             form.Text = product + " - installation options";
-            form.ClientSize = new System.Drawing.Size(540, 325);
+            form.ClientSize = new Size(540, 325);
             form.FormBorderStyle = FormBorderStyle.FixedDialog;
             form.StartPosition = FormStartPosition.CenterParent;
             form.MaximizeBox = false;
             form.MinimizeBox = false;
-            form.Font = new System.Drawing.Font("Segoe UI", 10);
-            Label title = new Label { Text = "Choose how you want to use Flora", Location = new System.Drawing.Point(22, 18), Size = new System.Drawing.Size(495, 28) };
-            Label includedLabel = new Label { Text = "Included: Flora chat inside your design application.", Location = new System.Drawing.Point(22, 53), Size = new System.Drawing.Size(495, 30) };
-            CheckBox include = new CheckBox { Name = "DesktopBridgeOption", Text = "Add Flora Bridge to desktop chat (optional)", Location = new System.Drawing.Point(22, 92), Size = new System.Drawing.Size(495, 36), Checked = false };
-            Label notice = new Label { Text = "Use with a desktop ChatGPT/Codex app supporting local plugins.\nIf missing, install that desktop app separately later.\nThis sets up the bridge; it does not install the ChatGPT app.\nDesktop chats can inspect/edit your open model or drawing.\nBrowser/mobile ChatGPT is not connected.\nUnticked: existing desktop connections stay unchanged.", Location = new System.Drawing.Point(42, 136), Size = new System.Drawing.Size(475, 126) };
-            Button install = new Button { Text = "Install", DialogResult = DialogResult.OK, Location = new System.Drawing.Point(405, 278), Size = new System.Drawing.Size(110, 32) };
-            Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new System.Drawing.Point(285, 278), Size = new System.Drawing.Size(110, 32) };
+            form.Font = new Font("Segoe UI", 10);
+            Label title = new Label { Text = "Choose how you want to use Flora", Location = new Point(22, 18), Size = new Size(495, 28) };
+            Label includedLabel = new Label { Text = "Included: Flora chat inside your design application.", Location = new Point(22, 53), Size = new Size(495, 30) };
+            CheckBox include = new CheckBox { Name = "DesktopBridgeOption", Text = "Add Flora Bridge to desktop chat (optional)", Location = new Point(22, 92), Size = new Size(495, 36), Checked = false };
+            Label notice = new Label { Text = "Use with a desktop ChatGPT/Codex app supporting local plugins.\nIf missing, install that desktop app separately later.\nThis sets up the bridge; it does not install the ChatGPT app.\nDesktop chats can inspect/edit your open model or drawing.\nBrowser/mobile ChatGPT is not connected.\nUnticked: existing desktop connections stay unchanged.", Location = new Point(42, 136), Size = new Size(475, 126) };
+            Button install = new Button { Text = "Install", DialogResult = DialogResult.OK, Location = new Point(405, 278), Size = new Size(110, 32) };
+            Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(285, 278), Size = new Size(110, 32) };
             form.Controls.AddRange(new Control[] { title, includedLabel, include, notice, install, cancel });
             form.AcceptButton = install;
             form.CancelButton = cancel;
@@ -60,9 +64,9 @@ internal static class FloraDesktopBridge
         JavaScriptSerializer serializer = new JavaScriptSerializer();
         string marketRoot = Path.Combine(root, ".agents", "plugins");
         Directory.CreateDirectory(marketRoot);
-        var source = new System.Collections.Generic.Dictionary<string, object> { { "source", "local" }, { "path", "./marketplace/plugins/" + plugin } };
-        var entry = new System.Collections.Generic.Dictionary<string, object> { { "name", plugin }, { "source", source }, { "policy", new System.Collections.Generic.Dictionary<string, object> { { "installation", "AVAILABLE" }, { "authentication", "ON_INSTALL" } } }, { "category", "Productivity" } };
-        File.WriteAllText(Path.Combine(marketRoot, "marketplace.json"), serializer.Serialize(new System.Collections.Generic.Dictionary<string, object> { { "name", marketplace }, { "interface", new System.Collections.Generic.Dictionary<string, object> { { "displayName", display + " desktop bridge" } } }, { "plugins", new object[] { entry } } }), new UTF8Encoding(false));
+        var source = new Dictionary<string, object> { { "source", "local" }, { "path", "./marketplace/plugins/" + plugin } };
+        var entry = new Dictionary<string, object> { { "name", plugin }, { "source", source }, { "policy", new Dictionary<string, object> { { "installation", "AVAILABLE" }, { "authentication", "ON_INSTALL" } } }, { "category", "Productivity" } };
+        File.WriteAllText(Path.Combine(marketRoot, "marketplace.json"), serializer.Serialize(new Dictionary<string, object> { { "name", marketplace }, { "interface", new Dictionary<string, object> { { "displayName", display + " desktop bridge" } } }, { "plugins", new object[] { entry } } }), new UTF8Encoding(false));
         string status = "pending";
         string note;
         // With no usable CLI, the descriptor is still written and the status stays "pending", so
@@ -80,13 +84,13 @@ internal static class FloraDesktopBridge
                 Execute(cli, "plugin add " + Quote(plugin + "@" + marketplace) + " --json", root, testing);
                 // An exit code of 0 alone is not trusted. The listing must show this exact
                 // plugin@marketplace as both installed and enabled.
-                var listed = serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(Execute(cli, "plugin list --marketplace " + Quote(marketplace) + " --json", root, testing));
+                var listed = serializer.Deserialize<Dictionary<string, object>>(Execute(cli, "plugin list --marketplace " + Quote(marketplace) + " --json", root, testing));
                 bool active = false;
                 if (listed.ContainsKey("installed"))
                 {
-                    foreach (object listedEntry in (System.Collections.IEnumerable)listed["installed"])
+                    foreach (object listedEntry in (IEnumerable)listed["installed"])
                     {
-                        var item = listedEntry as System.Collections.Generic.Dictionary<string, object>;
+                        var item = listedEntry as Dictionary<string, object>;
                         if (item != null && item.ContainsKey("pluginId") && Convert.ToString(item["pluginId"]) == plugin + "@" + marketplace && item.ContainsKey("installed") && Convert.ToBoolean(item["installed"]) && item.ContainsKey("enabled") && Convert.ToBoolean(item["enabled"]))
                         {
                             active = true;
@@ -124,7 +128,7 @@ internal static class FloraDesktopBridge
         {
             return "";
         }
-        var owner = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(ownerPath));
+        var owner = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(ownerPath));
         string marketplace = plugin == "flora-sketchup-bridge" ? "flora-sketch-cat-local" : "flora-cad-cat-local";
         if (Convert.ToString(owner["product"]) != plugin || Convert.ToString(owner["marketplace"]) != marketplace)
         {
@@ -178,7 +182,7 @@ internal static class FloraDesktopBridge
                 process.Kill();
                 throw new IOException("Desktop bridge setup timed out.");
             }
-            System.Threading.Tasks.Task.WaitAll(standardOutput, standardError);
+            Task.WaitAll(standardOutput, standardError);
             if (process.ExitCode != 0)
             {
                 throw new IOException("Desktop bridge registration was not accepted.");

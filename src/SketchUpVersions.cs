@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
@@ -260,7 +261,7 @@ internal static class SketchUpVersions
                                                 }
                                             }
                                         }
-                                        catch (System.Security.SecurityException)
+                                        catch (SecurityException)
                                         {
                                         }
                                         catch (UnauthorizedAccessException)
@@ -307,7 +308,7 @@ internal static class SketchUpVersions
                             }
                         }
                     }
-                    catch (System.Security.SecurityException)
+                    catch (SecurityException)
                     {
                     }
                     catch (UnauthorizedAccessException)
